@@ -167,14 +167,14 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
             break;
 
           default:
-            retstr = "{{\"error_code\":\"2\",}}";
+            retstr = "{\"error_code\":\"2\",}";
             break;
         }
       }
       catch (Exception ex)
       {
         if (_logger != null) _logger.Debug(ex, "RelayServerConnectionCommander Exception!");
-        retstr = "{{\"error_code\":\"1\",}}";
+        retstr = "{\"error_code\":\"1\",}";
       }
 
       return retstr;
@@ -1639,7 +1639,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
 
       if (relativeUrl.Contains("/file"))
       {
-        UseTransferUrl(url, relativeUrl, content);
+        UseTransferUrl(ref url, relativeUrl, content);
       }
 
       using (var request = new HttpRequestMessage(httpMethod, url))
@@ -1658,7 +1658,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
     /// <summary>
     /// A limitSize of zero or less skips the size check.
     /// </summary>
-    private void UseTransferUrl(Uri url, string relativeUrl, HttpContent content, int limitSize = -1)
+    private void UseTransferUrl(ref Uri url, string relativeUrl, HttpContent content, int limitSize = -1)
     {
       _logger?.Debug("Use TransferUrl in");
 

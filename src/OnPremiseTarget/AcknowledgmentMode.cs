@@ -1,0 +1,9 @@
+namespace Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget
+{
+  public enum AcknowledgmentMode
+  {
+    Default,
+    Auto,
+    Manual
+  }
+}
