@@ -1,3 +1,6 @@
+// The agent's settings are process environment variables, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OnPremiseConnector.Tests
 {
   using System;
@@ -40,13 +43,18 @@ namespace OnPremiseConnector.Tests
     {
       var session = new Session();
       session.Relay = await StartWebAsync(RelayStandIn.Build(Args, session.State));
-      session.Connection = new RelayServerConnection(typeof(Session).Assembly, "link", Extension.StringToSecureString("hash"), new Uri(session.Relay.Urls.First()), TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(1), new OnPremiseTargetConnectorFactory(null), null);
+      session.Connection = NewConnection(new Uri(session.Relay.Urls.First()));
       if (register)
       {
         session.Connection.RegisterBRIVERIAUserInfo(session.UserInfo());
       }
 
       return session;
+    }
+
+    public static RelayServerConnection NewConnection(Uri relay)
+    {
+      return new RelayServerConnection(typeof(Session).Assembly, "link", Extension.StringToSecureString("hash"), relay, TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(1), new OnPremiseTargetConnectorFactory(null), null);
     }
 
     public static string[] Args => new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" };
@@ -87,6 +95,20 @@ namespace OnPremiseConnector.Tests
       Connection.Disconnect(false);
       Connection.Dispose();
       await Relay.DisposeAsync();
+    }
+  }
+
+  /// <summary>
+  /// An in-process target that answers 202 with the method and url it got.
+  /// </summary>
+  internal class EchoHandler : IOnPremiseInProcHandler
+  {
+    public Task ProcessRequest(IOnPremiseTargetRequest request, IOnPremiseTargetResponse response, CancellationToken cancellationToken)
+    {
+      response.StatusCode = System.Net.HttpStatusCode.Accepted;
+      response.HttpHeaders["X-Handler"] = "echo";
+      response.Stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes($"{request.HttpMethod} {request.Url}"));
+      return Task.CompletedTask;
     }
   }
 

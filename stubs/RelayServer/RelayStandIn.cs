@@ -68,7 +68,11 @@ namespace RelayServer
 
       app.MapGet("/request/acknowledge", ctx =>
       {
-        state.Acknowledgments.Enqueue(ctx.Request.Query["aid"].ToString());
+        if (state.AcknowledgeIds.TryRemove(ctx.Request.Query["aid"].ToString(), out var requestId))
+        {
+          state.Acknowledgments.Enqueue(requestId);
+        }
+
         return Task.CompletedTask;
       });
       app.MapGet("/request/{id}", (HttpContext ctx, string id) =>
@@ -170,11 +174,13 @@ namespace RelayServer
 
       var waiter = new TaskCompletionSource<Forwarded>(TaskCreationOptions.RunContinuationsAsynchronously);
       state.Pending[requestId] = waiter;
+      var acknowledgeId = Guid.NewGuid().ToString();
+      state.AcknowledgeIds[acknowledgeId] = requestId;
       var sent = state.Send(new Dictionary<string, object>
       {
         ["RequestId"] = requestId,
         ["OriginId"] = Guid.NewGuid(),
-        ["AcknowledgeId"] = Guid.NewGuid().ToString(),
+        ["AcknowledgeId"] = acknowledgeId,
         ["AcknowledgeOriginId"] = Guid.NewGuid(),
         ["AcknowledgmentMode"] = ctx.Request.Headers["X-Relay-AcknowledgmentMode"].FirstOrDefault() ?? "Default",
         ["HttpMethod"] = ctx.Request.Method,

@@ -29,11 +29,15 @@ namespace RelayServer
     public int Negotiations;
     public ConcurrentQueue<string> Tokens { get; } = new ConcurrentQueue<string>();
     public ConcurrentQueue<string> Links { get; } = new ConcurrentQueue<string>();
+    /// <summary>
+    /// The RequestIds whose acknowledgment came.
+    /// </summary>
     public ConcurrentQueue<string> Acknowledgments { get; } = new ConcurrentQueue<string>();
     public ConcurrentDictionary<string, Dictionary<string, string>> BodyRequests { get; } = new ConcurrentDictionary<string, Dictionary<string, string>>();
     public ConcurrentQueue<ZaCommand> ZaCommands { get; } = new ConcurrentQueue<ZaCommand>();
 
     internal ConcurrentDictionary<string, Channel<string>> Streams { get; } = new ConcurrentDictionary<string, Channel<string>>();
+    internal ConcurrentDictionary<string, string> AcknowledgeIds { get; } = new ConcurrentDictionary<string, string>();
     internal ConcurrentDictionary<string, byte[]> HeldBack { get; } = new ConcurrentDictionary<string, byte[]>();
     internal ConcurrentDictionary<string, TaskCompletionSource<Forwarded>> Pending { get; } = new ConcurrentDictionary<string, TaskCompletionSource<Forwarded>>();
 
