@@ -54,6 +54,7 @@ namespace OnPremiseConnector.Tests
 
       Assert.Equal(15, sender);
       Assert.Equal(1, session.State.Negotiations);
+      Assert.NotEmpty(session.State.Tokens);
       Assert.All(session.State.Tokens, token => Assert.StartsWith($"za-{session.Target}-", token));
     }
 

@@ -162,7 +162,7 @@ namespace OnPremiseConnector.Tests
       var download = _session.RelayAsync("GET", "download/file", null, ("X-Relay-RequestId", "dl-1"), ("X-Slow", "1"));
       await _target.SlowStarted.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
-      var cancel = await _session.RelayAsync("GET", "download/cancel", null, ("requestid", "dl-1"));
+      var cancel = await _session.RelayAsync("GET", "download/cancel", null, ("RequestId", "dl-1"));
       Assert.Equal(200, (int)cancel.StatusCode);
       await _target.SlowAborted.Task.WaitAsync(TimeSpan.FromSeconds(10));
       Assert.Equal(404, (int)(await _session.RelayAsync("GET", "download/cancel", null, ("requestid", "dl-none"))).StatusCode);
