@@ -1072,7 +1072,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
           // The relay matches the acknowledgment by origin id, acknowledge id and this SignalR
           // connection id.
           var url = $"/request/acknowledge?oid={request.AcknowledgeOriginId}&aid={request.AcknowledgeId}&cid={ConnectionId}";
-          await GetToRelay(url, CancellationToken.None).ConfigureAwait(false);
+          (await GetToRelay(url, CancellationToken.None).ConfigureAwait(false)).Dispose();
 
           break;
         case AcknowledgmentMode.Manual:
@@ -1223,12 +1223,16 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
 
     /// <summary>
     /// A negative timeout uses SignalR's default stop timeout. Takes the same semaphore as
-    /// ConnectAsyncWithLogin, so it blocks until a login in progress finishes.
+    /// ConnectAsyncWithLogin, so it blocks until a login in progress finishes; a login still
+    /// retrying for a token ends after its current wait.
     /// </summary>
     public void Disconnect(int timeoutMilliseconds, bool reconnecting)
     {
       BRIVERIALogger.Instance.LogTrace($"Call Disconnect({reconnecting}, {timeoutMilliseconds})");
 
+      // Set before the semaphore and before Stop. OnClosed checks it to skip its own automatic
+      // reconnect, and the token retry loop, which holds the semaphore, exits on it.
+      _stopRequested = true;
       _conn_login_sem.Wait();
       BRIVERIALogger.Instance.LogTrace($"Disconnecting from RelayServer {Uri} with connection instance {RelayServerConnectionInstanceId}, reconnecting=({reconnecting})");
 
@@ -1249,9 +1253,6 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
           LastActivity = null;
         }
 
-        // Must be set before Stop. OnClosed checks it to skip its own automatic reconnect, and the
-        // token retry loop exits on it.
-        _stopRequested = true;
         BRIVERIALogger.Instance.LogTrace($"Disconnect({timeoutMilliseconds}, {reconnecting}) call SignalR Stop()");
         if (timeoutMilliseconds < 0)
         {
@@ -1374,10 +1375,10 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
             // 81920 bytes is the copy buffer size.
             using (var content = new StreamContent(response.Stream ?? Stream.Null, 81920))
             {
-              await PostToRelayWithoutTimeout(relativeUrl: "/forward",
+              (await PostToRelayWithoutTimeout(relativeUrl: "/forward",
                   setHeaders: headers => headers.Add("X-TTRELAY-METADATA", Newtonsoft.Json.JsonConvert.SerializeObject(response)),  //response with RequestId!
                   content: content,
-                  cancellationToken: cancellationToken).ConfigureAwait(false);
+                  cancellationToken: cancellationToken).ConfigureAwait(false)).Dispose();
             }
           }
           else
@@ -1475,10 +1476,10 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
 
       using (var content = new StreamContent(response.Stream ?? Stream.Null, 81920))
       {
-        await PostToRelay(relativeUrl: "/forward",
+        (await PostToRelay(relativeUrl: "/forward",
                   setHeaders: headers => headers.Add("X-TTRELAY-METADATA", Newtonsoft.Json.JsonConvert.SerializeObject(response)),  //response with RequestId!
                   content: content,
-                  cancellationToken: cancellationToken).ConfigureAwait(false);
+                  cancellationToken: cancellationToken).ConfigureAwait(false)).Dispose();
       }
     }
 

@@ -28,11 +28,11 @@ namespace OnPremiseConnector.Tests
     }
 
     /// <summary>
-    /// Reconnect waits of zero seconds, so a new login follows a close at once.
+    /// Reconnect waits of one second, so a new login follows a close soon.
     /// </summary>
-    private static async Task NoReconnectWaitAsync(Session session)
+    private static async Task ShortReconnectWaitAsync(Session session)
     {
-      var config = Encoding.UTF8.GetBytes("{\"ReconnectMinWaitTime\":\"00:00:00\",\"ReconnectMaxWaitTime\":\"00:00:01\"}");
+      var config = Encoding.UTF8.GetBytes("{\"ReconnectMinWaitTime\":\"00:00:01\",\"ReconnectMaxWaitTime\":\"00:00:02\"}");
       Assert.Equal(200, (int)(await session.RelayAsync("CONFIG", "", config)).StatusCode);
     }
 
@@ -64,7 +64,7 @@ namespace OnPremiseConnector.Tests
       await using var session = await Session.StartAsync();
       session.State.DisconnectTimeout = 1;
       await session.Connection.ConnectAsyncWithLogin(false);
-      await NoReconnectWaitAsync(session);
+      await ShortReconnectWaitAsync(session);
 
       session.State.DropConnection();
 
@@ -89,18 +89,30 @@ namespace OnPremiseConnector.Tests
       }
     }
 
-    [Fact]
+    /// <summary>
+    /// The timeout fails the test where a Disconnect never returns.
+    /// </summary>
+    [Fact(Timeout = 30000)]
     public async Task Disconnect_stops_the_link_and_Reconnect_logs_in_again()
     {
       await using var session = await Session.StartAsync();
       await session.Connection.ConnectAsyncWithLogin(false);
-      await NoReconnectWaitAsync(session);
+      await ShortReconnectWaitAsync(session);
 
       session.Connection.Disconnect(false);
       Assert.False(await EventuallyAsync(() => session.State.Negotiations > 1, 3));
 
       session.Connection.Reconnect();
       Assert.True(await EventuallyAsync(() => session.State.Negotiations == 2, 10));
+
+      // A login that retries for a token, as its agent has no verify code, ends on Disconnect.
+      var unregistered = JObject.Parse(session.UserInfo(code: ""));
+      unregistered["za_cpp_target"] = (-session.Target).ToString();
+      session.Connection.RegisterBRIVERIAUserInfo(unregistered.ToString());
+      var login = session.Connection.ConnectAsyncWithLogin(true);
+      await Task.Run(() => session.Connection.Disconnect(false));
+      await login;
+      Assert.Equal(2, session.State.Negotiations);
     }
 
     [Fact]
