@@ -826,9 +826,9 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
               });
               return;
             }
-            if (request.IsWowCapAbilityChangeRequest)
+            if (request.IsWowCapabilityChangeRequest)
             {
-              BRIVERIALogger.Instance.LogTrace("request.IsWowCapAbilityChangeRequest");
+              BRIVERIALogger.Instance.LogTrace("request.IsWowCapabilityChangeRequest");
               var wow_capability = await HandleWowCapabilityChangeRequestAsync(ctx, request).ConfigureAwait(false);
               // Negative capability values are answered but raise no event.
               if (wow_capability >= 0)

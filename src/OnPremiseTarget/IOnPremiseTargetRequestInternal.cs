@@ -12,6 +12,6 @@ namespace Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget
     bool IsConfigurationRequest { get; }
     bool IsPingRequest { get; }
     bool IsHeartbeatRequest { get; }
-    bool IsWowCapAbilityChangeRequest { get; }
+    bool IsWowCapabilityChangeRequest { get; }
   }
 }

@@ -34,6 +34,6 @@ namespace Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget
     public bool IsHeartbeatRequest => HttpMethod == "HEARTBEAT";
 
     [JsonIgnore]
-    public bool IsWowCapAbilityChangeRequest => HttpMethod == "WOWCAPABILITYCHANGE";
+    public bool IsWowCapabilityChangeRequest => HttpMethod == "WOWCAPABILITYCHANGE";
   }
 }
