@@ -41,7 +41,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
 
     #region Fields
     private string _cusid = String.Empty;
-    private ZACommandWrapper.Connectivity.ClientCapability _capability;
+    private ClientCapability _capability;
     private int za_cpp_target;
     private string _userName;
     private SecureString _linkHash;
@@ -111,7 +111,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
     {
       RelayServerConnectionInstanceId = Interlocked.Increment(ref _nextInstanceId);
       _httpClient = new HttpClient { Timeout = requestTimeout };
-      _noTimeOutHttpClient = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+      _noTimeOutHttpClient = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
       _httpRequestTimeOut = requestTimeout;
       _userName = userName;
       if (_linkHash != null)
@@ -1028,7 +1028,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
               }
             }
 
-            if (saveTask.job != null)   //The task may be null, it may not finish fork. Cancel in LongJobTask list .
+            if (saveTask.job != null)   // null when the transfer task was never created
             {
               saveTask.job.Dispose();
             }
@@ -1376,7 +1376,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
             using (var content = new StreamContent(response.Stream ?? Stream.Null, 81920))
             {
               (await PostToRelayWithoutTimeout(relativeUrl: "/forward",
-                  setHeaders: headers => headers.Add("X-TTRELAY-METADATA", Newtonsoft.Json.JsonConvert.SerializeObject(response)),  //response with RequestId!
+                  setHeaders: headers => headers.Add("X-TTRELAY-METADATA", JsonConvert.SerializeObject(response)),  //response with RequestId!
                   content: content,
                   cancellationToken: cancellationToken).ConfigureAwait(false)).Dispose();
             }
@@ -1477,7 +1477,7 @@ namespace Thinktecture.Relay.OnPremiseConnector.SignalR
       using (var content = new StreamContent(response.Stream ?? Stream.Null, 81920))
       {
         (await PostToRelay(relativeUrl: "/forward",
-                  setHeaders: headers => headers.Add("X-TTRELAY-METADATA", Newtonsoft.Json.JsonConvert.SerializeObject(response)),  //response with RequestId!
+                  setHeaders: headers => headers.Add("X-TTRELAY-METADATA", JsonConvert.SerializeObject(response)),  //response with RequestId!
                   content: content,
                   cancellationToken: cancellationToken).ConfigureAwait(false)).Dispose();
       }
